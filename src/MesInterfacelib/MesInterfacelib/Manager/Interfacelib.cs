@@ -25,9 +25,11 @@ namespace MesInterfacelib
             try
             {
                 string SN = GetSNorKeypartsSN(sn);
-                object[][] Param = new object[2][];
+                object[][] Param = new object[4][];
                 Param[0] = new object[] { ParameterDirection.Input, OracleClient.OracleType.VarChar, "TSN", SN };
                 Param[1] = new object[] { ParameterDirection.Input, OracleClient.OracleType.VarChar, "TCMD", cmd };
+                Param[2] = new object[] { ParameterDirection.Output, OracleClient.OracleType.VarChar, "O_JSON", "" };
+                Param[3] = new object[] { ParameterDirection.Output, OracleClient.OracleType.VarChar, "O_MSG", "" };
                 DataSet ds = ClientUtils.ExecuteProc("SAJET.SJ_GETSN_INFO_NA", Param);
                 boards_Json = ds.Tables[0].Rows[0]["O_JSON"].ToString();
                 msg = ds.Tables[0].Rows[0]["O_MSG"].ToString();

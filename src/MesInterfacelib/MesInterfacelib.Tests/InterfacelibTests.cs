@@ -122,6 +122,8 @@ namespace MesInterfacelib.Tests
             Assert.Equal(1, lib.SaveResult_Json("SN1", "[{\"Result\":\"FAIL\",\"FailMessage\":\"电流过大\"}]", out msg));
             Assert.Equal("电流过大", Read("SELECT CAVITY FROM SAJET.G_SN_TRAVEL WHERE SERIAL_NUMBER='SN1'"));
             Assert.Equal(2, lib.CheckSnRoute("SN1", out msg));
+            Assert.Equal(1, lib.SaveResult_Json("SN1", "[{\"Result\":\"PASS\"}]", out msg));
+            Assert.Equal("", Read("SELECT CAVITY FROM SAJET.G_SN_TRAVEL WHERE SERIAL_NUMBER='SN1' AND RESULT='PASS'"));
         }
 
         [Fact]

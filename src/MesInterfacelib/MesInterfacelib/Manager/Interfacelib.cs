@@ -307,6 +307,7 @@ namespace MesInterfacelib
                 boards_Json = boards_Json.Trim(new char[] { '[', ']' });
                 JObject obj = JsonConvert.DeserializeObject<JObject>(boards_Json);
                 string Result = obj["Result"].ToString();
+                FailMessage = string.Empty;
                 if (Result.ToUpper() == "FAIL")
                 {
                     FailMessage = obj["FailMessage"].ToString();

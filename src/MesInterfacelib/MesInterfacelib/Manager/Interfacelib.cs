@@ -242,12 +242,10 @@ namespace MesInterfacelib
                 if (dt.Rows.Count > 0)
                 {
                     sql = "INSERT INTO SAJET.G_HT_SN_WEBSITE SELECT * FROM SAJET.G_SN_WEBSITE WHERE SERIAL_NUMBER =:SN";
-                    object[][] Param2 = { new object[] { ParameterDirection.Input, OracleClient.OracleType.VarChar, "SN", SN } };
-                    ClientUtils.ExecuteSQL(sql, Param2);
+                    ClientUtils.ExecuteSQL(sql, Param);
 
                     sql = "DELETE FROM SAJET.G_SN_WEBSITE WHERE SERIAL_NUMBER =:SN";
-                    object[][] Param3 = { new object[] { ParameterDirection.Input, OracleClient.OracleType.VarChar, "SN", SN } };
-                    ClientUtils.ExecuteSQL(sql, Param3);
+                    ClientUtils.ExecuteSQL(sql, Param);
 
                     sql = "INSERT INTO SAJET.G_SN_WEBSITE (SERIAL_NUMBER,WEBSITE,UPDATE_TIME) VALUES (:SN,:VALUE,SYSDATE)";
                     object[][] Param4 = {new object[] { ParameterDirection.Input, OracleClient.OracleType.VarChar, "SN", SN },
@@ -353,8 +351,7 @@ namespace MesInterfacelib
             else
             {
                 string sql1 = "SELECT SERIAL_NUMBER FROM SAJET.G_SN_STATUS WHERE SERIAL_NUMBER=:SN";
-                object[][] Param1 = { new object[] { ParameterDirection.Input, OracleClient.OracleType.VarChar, "SN", sn } };
-                DataTable dt1 = ClientUtils.ExecuteSQL(sql1, Param1).Tables[0];
+                DataTable dt1 = ClientUtils.ExecuteSQL(sql1, Param).Tables[0];
                 if (dt1.Rows.Count != 0)
                 {
                     SN = dt1.Rows[0][0].ToString();
